@@ -51,7 +51,7 @@ namespace DeviceBus
         {
             lock (lockobj)
             {
-                if (connectInstances == 0)
+                if (connectInstances == 0 || !SerialPort.IsOpen)
                 {
                     bool flag = true;
                     if (!SerialPort.IsOpen)
@@ -147,18 +147,22 @@ namespace DeviceBus
         public bool Reconnect()
         {
             bool flag = true;
-            // Each connected user may request a reconnect, but the port is only cycled once the
-            // request count reaches the user count, then the count restarts at zero.
-            if (reconnectInstances < connectInstances)
-                reconnectInstances++;
-            else if (!SerialPort.IsOpen)
+            lock (lockobj)
             {
-                // Connect also adds a user count here.
-                flag = Connect();
-            }
-            else
-            {
-                lock (lockobj)
+                // Each connected user may request a reconnect, but the port is only cycled once the
+                // request count reaches the user count, then the count restarts at zero.
+                if (reconnectInstances < connectInstances)
+                    reconnectInstances++;
+                else if (!SerialPort.IsOpen)
+                {
+                    // Connect opens the port and adds a user count, so a user already counted is
+                    // taken off first.
+                    if (connectInstances > 0)
+                        connectInstances--;
+                    flag = Connect();
+                    reconnectInstances = 0;
+                }
+                else
                 {
                     try
                     {
@@ -169,9 +173,8 @@ namespace DeviceBus
                     {
                         flag = false;
                     }
+                    reconnectInstances = 0;
                 }
-                // This runs after the lock is released, so the reset is not guarded by it.
-                reconnectInstances = 0;
             }
             return flag;
         }
@@ -184,15 +187,17 @@ namespace DeviceBus
 {
             int num = SerialPort.BytesToRead;
             byte[] buffer = new byte[num];
-            SerialPort.Read(buffer, 0, num);
+            num = SerialPort.Read(buffer, 0, num);
+            Array.Resize(ref buffer, num);
             OnReceived(buffer, RS232CmdState.Received);
         }
 
         public void OnReceived(byte[] data, RS232CmdState state)
         {
-            if (finishHandler != null)
+            OnRS232BusFinished handler = finishHandler;
+            if (handler != null)
             {
-                finishHandler(data, state);
+                handler(data, state);
             }
         }
 

@@ -122,6 +122,24 @@ namespace DeviceBus
             Assert.True(bus.Reconnect());
             Assert.Equal(bytes, SendAndCollect(bus, bytes, RS232CmdState.Received));
             Assert.True(bus.DisConnect());
+
+            // A user is counted while its port is closed: Reconnect must open it without adding a user.
+            string link = device.PortName + "-late";
+            bus = RS232Bus.GetInstance(link + ",38400,8N1");
+            Assert.False(bus.Connect());
+            File.CreateSymbolicLink(link, device.PortName);
+            try
+            {
+                Assert.True(bus.Reconnect());
+                Assert.True(bus.Reconnect());
+                Assert.Equal(bytes, SendAndCollect(bus, bytes, RS232CmdState.Received));
+                Assert.True(bus.DisConnect());
+                Assert.False(bus.isConnected());
+            }
+            finally
+            {
+                File.Delete(link);
+            }
         }
 
         [Fact]
