@@ -69,9 +69,9 @@ namespace DeviceBus
                             SerialPort.BaudRate = temp;
                             Int32.TryParse(param[2].Substring(0, 1), out temp);
                             SerialPort.DataBits = temp;
-                            double temp1;
-                            Double.TryParse(param[2].Substring(2), out temp1);
-                            switch (temp1)
+                            double stopBits;
+                            Double.TryParse(param[2].Substring(2), out stopBits);
+                            switch (stopBits)
                             {
                                 case 0: SerialPort.StopBits = StopBits.None; break;
                                 case 1: SerialPort.StopBits = StopBits.One; break;
