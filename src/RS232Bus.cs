@@ -184,7 +184,7 @@ namespace DeviceBus
         /// deliver only part of a device reply.
         /// </summary>
         private void serialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
-{
+        {
             int num = SerialPort.BytesToRead;
             byte[] buffer = new byte[num];
             num = SerialPort.Read(buffer, 0, num);
